@@ -137,11 +137,11 @@ public sealed class PrinterCommand
             // Any TransactionType other than "UTF8" needs codeTable to be a numeric code page.
             if (xEndUserClientType == "UTF8")
             {
-                Normevio.FP.TextEncoding = new FiscalEncoding();
+                Tremol.FP.TextEncoding = new FiscalEncoding();
             }
             else
             {
-                Normevio.FP.TextEncoding = System.Text.Encoding.GetEncoding(Int32.Parse(XmlHelper.GetAttrValue(xEndUserClient, "codeTable")));
+                Tremol.FP.TextEncoding = System.Text.Encoding.GetEncoding(Int32.Parse(XmlHelper.GetAttrValue(xEndUserClient, "codeTable")));
             }
             XElement xAppCert = xHostConfig.Element("AppCert");
             AppConfig.ServerId = xAppCert.Value;
@@ -180,7 +180,7 @@ public sealed class PrinterCommand
             return this.GetArgumentElements();
         }
 
-        Encoding te = Normevio.FP.TextEncoding;
+        Encoding te = Tremol.FP.TextEncoding;
         int resultFieldsCount = this.GetArgumentElements().Count();
         // A count mismatch is tolerated only in two cases: more response fields than definitions
         // for code 241, and fewer for code 32. Any other mismatch throws.
@@ -454,7 +454,7 @@ public sealed class PrinterCommand
                             int num;
                             if (int.TryParse(p.GetValue(), out num))
                             {
-                                Encoding te = Normevio.FP.TextEncoding;
+                                Encoding te = Tremol.FP.TextEncoding;
                                 if (te == null)
                                 {
                                     te = System.Text.Encoding.GetEncoding(1252);
@@ -558,7 +558,7 @@ public sealed class PrinterCommand
                     string strBefore = _result.Substring(0, iSpecChar);
                     string strHex = _result.Substring(iSpecChar + 2, 2);
                     string strAfter = _result.Substring(iSpecChar + 4);
-                    _result = strBefore + Normevio.FP.TextEncoding.GetString(new[] { Byte.Parse(strHex, NumberStyles.HexNumber) }) + strAfter;
+                    _result = strBefore + Tremol.FP.TextEncoding.GetString(new[] { Byte.Parse(strHex, NumberStyles.HexNumber) }) + strAfter;
                 }
             }
             catch
