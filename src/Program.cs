@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -12,6 +13,7 @@ public static class Program
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         PrinterCommand.LoadCommands();
+        Log.Info("Commands: " + string.Join(", ", PrinterCommand.CommandsByName.Values.Select(c => c.GetName())));
         FiscalHttpServer server = new FiscalHttpServer();
         server.Start();
 
