@@ -46,11 +46,6 @@ public sealed class PrinterStandIn
         new Thread(Accept) { IsBackground = true }.Start();
     }
 
-    public void Stop()
-    {
-        listener.Stop();
-    }
-
     void Accept()
     {
         try
