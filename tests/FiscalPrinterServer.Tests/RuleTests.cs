@@ -14,7 +14,7 @@ public class RuleTests
     /// <summary>Resolves the command with the given arguments, every other one left empty.</summary>
     static string Build(string name, params string[] args)
     {
-        string[] empty = PrinterCommand.CommandsByName[name.ToUpperInvariant()].Arguments
+        string[] empty = PrinterCommand.CommandsByName[XmlHelper.NormalizeKey(name)].Arguments
             .Where(a => a.GetArgType() != ArgType.OptionHardcoded).Select(a => a.GetName() + "=").ToArray();
         return PrinterCommand.ResolveCommand(Command(name, empty.Concat(args).ToArray())).BuildCommandString();
     }
@@ -60,7 +60,7 @@ public class RuleTests
 
     static string[] Apply(string name, string answer)
     {
-        return PrinterCommand.CommandsByName[name.ToUpperInvariant()].ApplyArguments(answer)
+        return PrinterCommand.CommandsByName[XmlHelper.NormalizeKey(name)].ApplyArguments(answer)
             .Select(e => (string)e.Attribute(H(-1874757884))).ToArray();
     }
 
