@@ -127,7 +127,7 @@ public class JobTests
     {
         Connect(Printer().Port);
         byte[] frame = PrinterFrame.Build(new byte[] { (byte)'P', (byte)'a', (byte)'b' });
-        Post(Command("WriteRaw", "result=" + Convert.ToBase64String(frame)));
+        Assert.Equal(Ok, Code(Post(Command("WriteRaw", "result=" + Convert.ToBase64String(frame)))));
         return Fields(Post(Command("ReadRaw", H(-1874771413) + "=" + endChars, H(-1874771427) + "=" + totalLength))).Single();
     }
 
@@ -214,17 +214,14 @@ public class JobTests
         return string.Concat(PrinterFrame.Build(FP.TextEncoding.GetBytes(body)).Select(b => b.ToString("X").PadRight(3, ' ')));
     }
 
-    /// <summary>
-    /// The error element itself is not reached as built: the byte format of its fields is a hidden
-    /// string. The printer's refusal (parameter 1, byte 3: code 19) reaches the server.
-    /// </summary>
+    /// <summary>The printer's refusal (parameter 1, byte 3: code 19) is answered as FPException.</summary>
     [Fact]
     public void PrinterErrorIsAnsweredAsAnError()
     {
         Connect(Printer().Port);
         XElement answer = null;
         string log = Capture(() => answer = Sell("ab\\x01"));
-        Assert.NotEqual(Ok, Code(answer));
+        Assert.Equal(nameof(ErrorCode.FPException), ErrorCode(answer));
         Assert.Contains(Hex("1E19"), log);
         Assert.Equal(Ok, Code(Sell()));
     }
