@@ -11,7 +11,7 @@ using System.Globalization;
 using ZFPlabTranslator.Lab;
 
 /// <summary>
-/// Definitions are loaded once into static dictionaries and shared by all requests.
+/// Definitions are loaded once into static dictionaries; each request resolves to its own copy.
 /// </summary>
 public sealed class PrinterCommand
 {
@@ -103,10 +103,9 @@ public sealed class PrinterCommand
                                 {
                                     xResultCmd.Attributes(AtsProtClient.Consts.orderedRespFieldAttrName).Remove();
                                 }
-                                // This is a deferred query over the shared document, so each Count
-                                // or ElementAt re-runs it. Values written by ApplyArguments stay
-                                // on these elements between calls, because commands live in a
-                                // static dictionary.
+                                // This is a deferred query over the document, so each Count or
+                                // ElementAt re-runs it. A request writes its values on the
+                                // elements of its own copy (ResolveCommand).
                                 c.SetArgumentElements(xResultCmdWrapper.Elements(AtsProtClient.Consts.resultCommand));
                             }
                             // A duplicate normalized name throws, and the catch below skips that
@@ -331,6 +330,7 @@ public sealed class PrinterCommand
         // This uses the same key normalization as LoadCommands.
         if (CommandsByName.TryGetValue(XmlHelper.NormalizeKey(cmdIdAttr.Value), out cmdIdentified))
         {
+            cmdIdentified = cmdIdentified.CopyForRequest();
             XElement xArgsExpectedWrapper = xEndUserCmd.Element(AtsProtClient.Consts.cmdArgsWrapperElementName);
             if (xArgsExpectedWrapper != null)
             {
@@ -355,15 +355,30 @@ public sealed class PrinterCommand
                     {
                         throw new CommandException(ErrorCode.ServArgDefMissing, "ZFPLabServerHost's definition for command is missing. Argument:" + xAttrArgId.Value + " is missing, but client sent ");
                     }
-                    // The value is stored on the shared CommandArgument. Arguments the client
-                    // omits keep the value from an earlier request. A missing argv attribute
-                    // throws.
+                    // The value is stored on this request's copy of the argument. Arguments the
+                    // client omits keep the definition's value. A missing argv attribute throws.
                     argDef.SetValue(xArg.Attribute(AtsProtClient.Consts.argvElementName).Value);
                 }
             }
             return cmdIdentified;
         }
         throw new CommandException(ErrorCode.ServDefMissing, "ZFPLabServerHost's definition for command is missing. Command:" + cmdIdAttr.Value + " is missing, but client sent ");
+    }
+
+    /// <summary>
+    /// A copy of the definition for one request, with its own arguments and result fields, so that
+    /// requests share no values and each starts from the definition's.
+    /// </summary>
+    private PrinterCommand CopyForRequest()
+    {
+        PrinterCommand copy = (PrinterCommand)MemberwiseClone();
+        copy.Arguments = Arguments.Select(a => a.Copy()).ToList();
+        if (GetArgumentElements() != null)
+        {
+            copy.SetDocument(new XElement(GetDocument()));
+            copy.SetArgumentElements(copy.GetDocument().Element(AtsProtClient.Consts.resultCommandWrapperElementName).Elements(AtsProtClient.Consts.resultCommand));
+        }
+        return copy;
     }
 
     internal string BuildCommandString()

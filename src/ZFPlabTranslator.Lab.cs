@@ -48,7 +48,7 @@ namespace ZFPlabTranslator.Lab
     }
 
     /// <summary>
-    /// One argument of a command: its definition, and the value the last request gave it.
+    /// One argument of a command: its definition, and on a request's copy the value it gave.
     /// </summary>
     public sealed class CommandArgument
     {
@@ -73,6 +73,7 @@ namespace ZFPlabTranslator.Lab
         public string GetFormat() { return format; }
         public int GetTextboxMaxLenght() { return maxLength; }
         public string GetFpTimeFormat() { return timeFormat; }
+        public CommandArgument Copy() { return (CommandArgument)MemberwiseClone(); }
     }
 
     public sealed class KeyValuePairText<TKey, TValue>

@@ -117,6 +117,7 @@ public class JobTests
         XElement answer = Sell();
         Assert.Equal(Ok, Code(answer));
         Assert.Equal(new[] { "Bread", "1.50*2" }, Fields(answer));
+        Assert.Equal(new[] { "Milk", "2" }, Fields(Post(Command("SellItem", "name=Milk", "price=2"))));
 
         Assert.Equal(nameof(ErrorCode.ServDefMissing), ErrorCode(Post(Command("Fly"))));
         Assert.Equal(nameof(ErrorCode.ClientInvalidPostFormat), ErrorCode(Send("POST", "/", "SellItem")));
