@@ -371,7 +371,7 @@ public sealed class FiscalHttpServer
 	}
 
 	private static void Revision(object stateinfo) {
-		foreach (ClientSession inst in ClientSession.Sessions) {
+		foreach (ClientSession inst in ClientSession.GetSessions()) {
 			if (!inst.GetSettings().tcp) {
 				TimeSpan timeDiff = DateTime.Now - inst.GetLastAccess();
 				if (timeDiff.TotalSeconds > 15 && inst.IsPortOpen()) {

@@ -175,7 +175,7 @@ public static class RequestProcessor
 	}
 
 	private static XElement GetConnectedClients() {
-		return new XElement(ResourceStringLoader.LoadString(-1874769472), ClientSession.Sessions.Select(DescribeClient));
+		return new XElement(ResourceStringLoader.LoadString(-1874769472), ClientSession.GetSessions().Select(DescribeClient));
 	}
 
 	private static XElement ClearConnectedClients() {

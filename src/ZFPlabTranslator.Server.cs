@@ -42,10 +42,20 @@ public sealed class ClientSession
     }
 
     /// <summary>
-    /// Shared by all requests. FromRequest adds to it, and the static helpers iterate it.
+    /// Shared by all requests. FromRequest adds to it, and the static helpers iterate a copy of it
+    /// (GetSessions).
     /// </summary>
     public static System.Collections.Generic.IList<ClientSession> Sessions = new System.Collections.Generic.SynchronizedCollection<ClientSession>();
     private static readonly object _syncPool = new object();
+
+    /// <summary>
+    /// A copy of Sessions, taken under the collection's own lock, to iterate while requests add to it.
+    /// </summary>
+    public static ClientSession[] GetSessions()
+    {
+      lock (((System.Collections.ICollection)Sessions).SyncRoot)
+        return Sessions.ToArray();
+    }
 
     public String GetIpAddress()
     {
@@ -156,7 +166,7 @@ public sealed class ClientSession
 
     public static ClientSession FindByIp(string ipAddress)
     {
-      var result = from d in Sessions
+      var result = from d in GetSessions()
                    where d.GetIpAddress() == ipAddress
                    select d;
 
@@ -189,7 +199,7 @@ public sealed class ClientSession
     {
         ClientSession CurrentCommThread = null;
         bool isOtherWasCommunicating = false;
-        foreach (ClientSession idSt in Sessions)
+        foreach (ClientSession idSt in GetSessions())
         {
             if (this != idSt)
                 if (IsSameSettings(idSt))
@@ -352,7 +362,7 @@ public sealed class ClientSession
         Log.Trace("close all devices...");
         // Exceptions are swallowed per session so one failing device does not stop the rest from
         // closing.
-        foreach (ClientSession commThread in Sessions)
+        foreach (ClientSession commThread in GetSessions())
         {
             try
             {
@@ -364,7 +374,7 @@ public sealed class ClientSession
 
     public void CloseOthers()
     {
-        foreach (ClientSession commThread in Sessions)
+        foreach (ClientSession commThread in GetSessions())
         {
             // Sessions are compared by IP, so only sessions from other hosts are closed.
             if (this.GetIpAddress() != commThread.GetIpAddress())

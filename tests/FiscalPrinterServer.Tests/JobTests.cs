@@ -190,6 +190,14 @@ public class JobTests
         Assert.True(!first.IsPortOpen() && second.IsPortOpen());
 
         first.IsBusy = true;
+        Task<XElement> waiting = Task.Run(() => Sell(from: "127.0.0.2"));
+        while (!second.IsBusy) Thread.Sleep(10);
+        Thread.Sleep(200);
+        Session("127.0.0.4");
+        first.IsBusy = false;
+        Assert.Equal(Ok, Code(waiting.Result));
+
+        first.IsBusy = true;
         XElement answer = Sell(from: "127.0.0.2");
         first.IsBusy = false;
         Assert.Equal(nameof(ErrorCode.ServDisconnectOtherClientErr), ErrorCode(answer));
