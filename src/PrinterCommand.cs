@@ -512,9 +512,7 @@ public sealed class PrinterCommand
                                     }
                                     else
                                     {
-                                        // This Replace runs on the whole builder, so commas
-                                        // already written by earlier arguments also become dots.
-                                        _sb.Append(ndecimalvalue.ToString(p.GetFormat())).Replace(',', '.');
+                                        _sb.Append(ndecimalvalue.ToString(p.GetFormat()).Replace(',', '.'));
                                     }
                                     continue;
                                 }

@@ -28,9 +28,10 @@ public class RuleTests
     [InlineData("date=2026-12-13 10:30:00", "B1312261030!")]
     [InlineData("pay=2", "B2!")]
     [InlineData("text=a\\x41b", "BaA!")]
-    public void BuildCommandStringWritesEachArgumentType(string arg, string expected)
+    [InlineData("text=a,b&formatted=1", "Ba,b1.00!")]
+    public void BuildCommandStringWritesEachArgumentType(string args, string expected)
     {
-        Assert.Equal(expected, Build("Build", arg));
+        Assert.Equal(expected, Build("Build", args.Split('&')));
     }
 
     [Theory]

@@ -48,9 +48,9 @@ static class Server
             $"<Field type='{H(-1874758608)}' byte='0' bit='2'/><Field type='{H(-1874758619)}' format='ddMMyy'/><Field/></Result></Command>",
         ["List"] = $"<Command name='List' code='241'><Arg name='output' type='Text' output='true'/><Result><Field type='{H(-1874757754)}'/></Result></Command>",
         ["Repeat"] = "<Command name='Repeat' code='32'><Result><Field/><Field/></Result></Command>",
-        ["Build"] = "<Command name='Build' code='66'><Arg name='plus' type='Decimal_plus_80h'/><Arg name='amount' type='Decimal'/>" +
-            "<Arg name='formatted' type='Decimal_with_format' format='0.00'/><Arg name='tagged' type='Decimal_with_format' format='0.0X'/>" +
-            "<Arg name='text' type='Text' maxLength='5'/><Arg name='date' type='DateTime' timeFormat='ddMMyyHHmm'/><Arg name='pay' type='Option'/>" +
+        ["Build"] = "<Command name='Build' code='66'><Arg name='text' type='Text' maxLength='5'/><Arg name='plus' type='Decimal_plus_80h'/>" +
+            "<Arg name='amount' type='Decimal'/><Arg name='formatted' type='Decimal_with_format' format='0.00'/>" +
+            "<Arg name='tagged' type='Decimal_with_format' format='0.0X'/><Arg name='date' type='DateTime' timeFormat='ddMMyyHHmm'/><Arg name='pay' type='Option'/>" +
             "<Arg name='fixed' type='OptionHardcoded' value='!'/><Result><Field/></Result></Command>",
         ["Fields"] = "<Command name='Fields' code='70'><Arg name='a' type='Text' output='true'/><Arg name='b' type='Text' output='true' optional='true'/>" +
             "<Arg name='c' type='Text' output='true'/><Result><Field/></Result></Command>",
