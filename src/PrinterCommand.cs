@@ -258,17 +258,16 @@ public sealed class PrinterCommand
                             {
                                 throw new CommandException(ErrorCode.ServMismatchBetweenDefinitionAndFPResult, null, "expected 1 char, got:" + resultField.Length);
                             }
-                            // This reverses the +128 encoding of Decimal_plus_80h: a character
-                            // with code 133 gives "5". The cast takes the UTF-16 code unit, not
-                            // the encoded byte.
-                            xmlResultItem.SetAttributeValue(AtsProtClient.Consts.argvElementName, ((byte)resultField[0] - 128).ToString());
+                            // This reverses the +128 encoding of Decimal_plus_80h: the character
+                            // that byte 133 decodes to in the text encoding gives "5".
+                            xmlResultItem.SetAttributeValue(AtsProtClient.Consts.argvElementName, (te.GetBytes(resultField)[0] - 128).ToString());
                             break;
                         case 4:
                             if (resultField.Length != 1)
                             {
                                 throw new CommandException(ErrorCode.ServMismatchBetweenDefinitionAndFPResult, null, "expected 1 char, got:" + resultField.Length);
                             }
-                            xmlResultItem.SetAttributeValue(AtsProtClient.Consts.argvElementName, ((byte)resultField[0]).ToString());
+                            xmlResultItem.SetAttributeValue(AtsProtClient.Consts.argvElementName, te.GetBytes(resultField)[0].ToString());
                             break;
                         case 5:
                             // The response is re-encoded to bytes to test one bit: byte 0x05 with

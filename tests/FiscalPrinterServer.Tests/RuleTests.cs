@@ -70,6 +70,16 @@ public class RuleTests
     {
         Assert.Equal(new[] { "a", "-12.50", "5", "1", "2026-12-13 00:00:00", "raw" }, Apply("Typed", "a;  -12.50A;\u0085;\u0005;131226;raw;"));
         Assert.Equal("OK", Apply("Typed", "OK")[0]);
+        System.Text.Encoding shipped = Tremol.FP.TextEncoding;
+        try
+        {
+            Tremol.FP.TextEncoding = System.Text.Encoding.GetEncoding(1251);
+            Assert.Equal("5", Apply("Typed", "a;1;\u2026;\u0005;131226;raw")[2]);
+        }
+        finally
+        {
+            Tremol.FP.TextEncoding = shipped;
+        }
     }
 
     [Fact]
