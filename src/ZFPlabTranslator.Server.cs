@@ -175,7 +175,8 @@ public sealed class ClientSession
 
     /// <summary>
     /// Sessions count as using the same device when Initialized and Valid match and either the tcp
-    /// flags match with equal ip and port, or the tcp flags differ with equal com.
+    /// flags match with equal ip and port for TCP or equal com for serial, or the tcp flags differ
+    /// with equal com.
     /// </summary>
     public bool IsSameSettings(ClientSession cs)
     {
@@ -185,8 +186,8 @@ public sealed class ClientSession
           ((thisClientSettings.Initialized == ownSettings.Initialized) &&
            (thisClientSettings.Valid == ownSettings.Valid) &&
            (((thisClientSettings.tcp == ownSettings.tcp) &&
-             (thisClientSettings.ip == ownSettings.ip) &&
-             (thisClientSettings.port == ownSettings.port)) ||
+             (ownSettings.tcp ? (thisClientSettings.ip == ownSettings.ip) && (thisClientSettings.port == ownSettings.port)
+                              : thisClientSettings.com == ownSettings.com)) ||
             ((thisClientSettings.tcp != ownSettings.tcp) && (thisClientSettings.com == ownSettings.com))));
     }
 

@@ -168,15 +168,21 @@ public class JobTests
         Assert.Equal(nameof(ErrorCode.ServSockConnectionFailed), ErrorCode(Sell()));
     }
 
+    /// <summary>A client on another serial port leaves the first client's open port alone.</summary>
     [Fact]
     public void SerialLinkReachesThePrinterThroughAPty()
     {
-        PrinterStandIn printer = Printer();
-        using var socat = Serial(printer, Session(), "0");
-        XElement answer = Sell("Salt");
+        ClientSession session = Session("127.0.0.5");
+        using var socat = Serial(Printer(), session, "1");
+        using var other = Serial(Printer(), Session("127.0.0.6"), "1");
+        XElement answer = Sell("Salt", "127.0.0.5");
+        Assert.Equal(Ok, Code(Sell(from: "127.0.0.6")));
+        bool kept = session.IsPortOpen();
         socat.Kill();
+        other.Kill();
         Assert.Equal(Ok, Code(answer));
         Assert.Equal(new[] { "Salt", "1.50*2" }, Fields(answer));
+        Assert.True(kept);
     }
 
     [Fact]
