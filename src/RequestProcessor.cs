@@ -184,7 +184,7 @@ public static class RequestProcessor
 	}
 
 	private static XElement ParseArgument(string r) {
-		var argParts = r.Split('=');
+		var argParts = r.Split(new[] { '=' }, 2);
 		return new XElement(ResourceStringLoader.LoadString(-1874759045), new XAttribute(ResourceStringLoader.LoadString(-1874758234), argParts[0]), new XAttribute(ResourceStringLoader.LoadString(-1874757884), argParts[1]));
 	}
 
