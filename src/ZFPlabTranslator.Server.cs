@@ -149,17 +149,21 @@ public sealed class ClientSession
         string IPaddress = currRequest.RemoteEndPoint.Address.ToString();
         if (IPaddress == "::1") IPaddress = "localhost";
         ClientSession result;
-        if ((result = FindByIp(IPaddress)) == null)
+        // The lookup and the add are one step, so two first requests from one host make one session.
+        lock (((System.Collections.ICollection)Sessions).SyncRoot)
         {
-            ClientSession newIdStorage = new ClientSession();
-            newIdStorage.endPoint = currRequest.RemoteEndPoint;
-            newIdStorage.SetIpAddress(IPaddress);
-            // The PHPSESSID cookie is read only when the session is first created; later requests
-            // do not update it.
-            newIdStorage.SetSessionId(currRequest.Cookies["PHPSESSID"] == null ? string.Empty : currRequest.Cookies["PHPSESSID"].ToString());
+            if ((result = FindByIp(IPaddress)) == null)
+            {
+                ClientSession newIdStorage = new ClientSession();
+                newIdStorage.endPoint = currRequest.RemoteEndPoint;
+                newIdStorage.SetIpAddress(IPaddress);
+                // The PHPSESSID cookie is read only when the session is first created; later requests
+                // do not update it.
+                newIdStorage.SetSessionId(currRequest.Cookies["PHPSESSID"] == null ? string.Empty : currRequest.Cookies["PHPSESSID"].Value);
 
-            result = newIdStorage;
-            Sessions.Add(result);
+                result = newIdStorage;
+                Sessions.Add(result);
+            }
         }
         return result;
     }
