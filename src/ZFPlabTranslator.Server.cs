@@ -309,8 +309,12 @@ public sealed class ClientSession
         // responseSumm stays 0 when the device does not ask for a password. That value falls to
         // the default case and is accepted with a log entry.
         int responseSumm = 0; byte[] tcpRcv = new byte[5];
+        // A failed handshake closes the connected socket before it throws.
         if(!XmlHelper.CheckTheConnection(mySocket))
+        {
+            mySocket.Close();
             throw new CommandException(ErrorCode.ServSockConnectionFailed ,"CheckTheConnection");
+        }
         XmlHelper.SendACK(mySocket);
 
         byte[] N=new byte[1];
@@ -320,7 +324,10 @@ public sealed class ClientSession
         Log.Write(this + " прочита R код. Очаква A код");
         // auth process:
         if (XmlHelper.ReceiveWithTimeoutSocket(mySocket, 2000) == 0)
+        {
+            mySocket.Close();
             throw new CommandException(ErrorCode.ServTCPAuth, "TCP Establish connection: Грешка! Стека е пуст!");
+        }
 
         // Reads up to 5 bytes; only the first byte decides the outcome.
         mySocket.Receive(tcpRcv, tcpRcv.Length, SocketFlags.None);
@@ -335,7 +342,10 @@ public sealed class ClientSession
 
             Log.Write(this + " прочита R код. Очаква A код");
             if (XmlHelper.ReceiveWithTimeoutSocket(mySocket, 4000) == 0)
+            {
+                mySocket.Close();
                 throw new CommandException(ErrorCode.ServTCPAuth, "TCP Establish connection: Грешка! Стека е пуст!");
+            }
 
             mySocket.Receive(tcpRcv, tcpRcv.Length, SocketFlags.None);
             responseSumm = tcpRcv[0];
@@ -344,8 +354,8 @@ public sealed class ClientSession
         switch (responseSumm)
         {
             case 0x40: case 0x41: Log.Write(this + " получи добра стойност"); break;
-            case 0x71: throw new CommandException(ErrorCode.ServTCPAuth, "Wrong password");
-            case 0x69: throw new CommandException(ErrorCode.ServTCPAuth, "Входната парола е грешка?");
+            case 0x71: mySocket.Close(); throw new CommandException(ErrorCode.ServTCPAuth, "Wrong password");
+            case 0x69: mySocket.Close(); throw new CommandException(ErrorCode.ServTCPAuth, "Входната парола е грешка?");
             default: Log.Write(this + " received not recognized value?"); break;
         }
 
