@@ -272,7 +272,7 @@ public sealed class PrinterCommand
                         case 5:
                             // The response is re-encoded to bytes to test one bit: byte 0x05 with
                             // bit 2 gives "1". Missing byte or bit number attributes throw before
-                            // the try.
+                            // the try, and a response without that byte is a mismatch.
                             byte[] s_asBytes = te.GetBytes(resultField).ToArray<byte>();
                             //xml definition fields
                             int fiscalArrayByteNumber = Int32.Parse(XmlHelper.GetAttrValue(xmlResultItem, AtsProtClient.Consts.byteNumberAttrName));
@@ -285,8 +285,8 @@ public sealed class PrinterCommand
                             }
                             catch
                             {
-                                xmlResultItem.SetAttributeValue(AtsProtClient.Consts.argvElementName, "public const string TEST_STR = \"TEST_STR\";\n");
                                 Log.Error("Index was outside the bounds of the array. FlagsArray=null ");
+                                throw new CommandException(ErrorCode.ServMismatchBetweenDefinitionAndFPResult, null, "expected byte " + fiscalArrayByteNumber + ", got:" + s_asBytes.Length);
                             }
                             break;
                         case 6:
@@ -446,12 +446,10 @@ public sealed class PrinterCommand
                         _sb.Append(';');
                     }
                     //if scenario: [, opt] should produce only [ the first command field (fpOptions is ignored).
-                    if (outputArgsAdded > 0 && Arguments[outputArgsAdded - 1].GetIsOptional() && _sb.Length >= 2)
+                    if (outputArgsAdded > 0 && Arguments.Where(a => a.GetIsOutputArg()).ElementAt(outputArgsAdded - 1).GetIsOptional() && _sb.Length >= 2)
                     {
-                        // When the argument at index outputArgsAdded - 1 is optional, the ';' just
-                        // appended is removed again. That index counts output arguments, not
-                        // positions in Arguments, so it points at the previous output argument
-                        // only while output arguments come first in the list.
+                        // When the previous output argument is optional, the ';' just appended is
+                        // removed again.
                         _sb.Remove(_sb.Length - 1, 1);
                     }
                     outputArgsAdded++;
