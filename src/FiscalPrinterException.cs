@@ -51,12 +51,12 @@ public sealed class FiscalPrinterException : Exception
     public static string cultureName = "bg-BG";
 
     /// <summary>
-    /// Returns the stored inner exception as given, which is null for the constructors that take
-    /// none.
+    /// Returns the stored inner exception as given, or this exception for the constructors that
+    /// take none.
     /// </summary>
     public override Exception GetBaseException()
     {
-        return _innerExc;
+        return _innerExc ?? this;
     }
 
     public override string Message
@@ -94,6 +94,8 @@ public sealed class FiscalPrinterException : Exception
                   case ExceptionTypeWithMessage.Exception_SERV_COMM_CLIENT_VERSION: return "The service is not up to date. It needs to be updated.";
                   case ExceptionTypeWithMessage.Exception_SERV_PORT_NOT_INITIALIZED: return "Error in the settings of the connection between the fiscal device and the computer!";
                   case ExceptionTypeWithMessage.Exception_SERV_COMM_ERROR: return "Communication error!";
+                  case ExceptionTypeWithMessage.Exception_SERV_COMM_NOT_CONNECTED: return "No connection with the fiscal device!";
+                  case ExceptionTypeWithMessage.Exception_SERV_COMM_TIMEOUT: return "The waiting time has expired";
                   default: return "Unknown error!";
               }
           }
@@ -106,8 +108,6 @@ public sealed class FiscalPrinterException : Exception
               string[] byteNames = new string[] { "", "1", "2", "3", "4", "5", "6", "7", "8", "9", "?", "?", "?", "?", "?", "?" };
               return String.Format("Грешна входна стойност в параметър {0} байт {1}.", parameterNames[ErrorCode >> 4], byteNames[ErrorCode & 15]);
           }
-          // This switch also maps Exception_SERV_COMM_NOT_CONNECTED and
-          // Exception_SERV_COMM_TIMEOUT, which the English switch reports as unknown.
           switch ((ExceptionTypeWithMessage)ErrorCode)
           {
               case ExceptionTypeWithMessage.Exception_COMM_ERROR_LOST_DATA: return "Нарушена е целостта на входните данни, вероятно връзката между касово устройство и компютъра е лоша!";

@@ -120,7 +120,7 @@ public class RuleTests
             Assert.Equal("Invalid input value in parameter 2 byte 3.", new FiscalPrinterException(0x23).Message);
             Assert.Equal("Invalid input value in parameter 1 byte ?.", new FiscalPrinterException(0x1B).Message);
             Assert.Equal("No paper in the printer", new FiscalPrinterException(ExceptionTypeWithMessage.Exception_COMM_ERROR_NO_PAPER).Message);
-            Assert.Equal("Unknown error!", new FiscalPrinterException(ExceptionTypeWithMessage.Exception_SERV_COMM_TIMEOUT).Message);
+            Assert.Equal("Unknown error!", new FiscalPrinterException(999).Message);
         }
         finally
         {
