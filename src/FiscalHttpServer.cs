@@ -273,7 +273,7 @@ public sealed class FiscalHttpServer
 			Log.Info(thisClient + ResourceStringLoader.LoadString(-1874770815));
 			string command = currCmd.BuildCommandString();
 			Log.Info(thisClient + ResourceStringLoader.LoadString(-1874770585) + command + ResourceStringLoader.LoadString(-1874770597) +
-				(++CommandCounter) + ResourceStringLoader.LoadString(-1874770636) + DateTime.Now.ToString(ResourceStringLoader.LoadString(-1874770669)));
+				Interlocked.Increment(ref CommandCounter) + ResourceStringLoader.LoadString(-1874770636) + DateTime.Now.ToString(ResourceStringLoader.LoadString(-1874770669)));
 
 			using (fp) {
 				try {
@@ -305,13 +305,13 @@ public sealed class FiscalHttpServer
 							int len = 0;
 							if (!int.TryParse(totalLength, out len))
 								throw new CommandException(ErrorCode.ClientArgValueWrongFormat, null, ResourceStringLoader.LoadString(-1874770475));
-							do {
+							while (retBuffer.Count < len) {
 								try {
 									retBuffer.Add((byte)fp.port.ReadByte());
 								} catch (Exception ex) {
 									throw new CommandException(ErrorCode.ServPortReadTimeout, ex, ResourceStringLoader.LoadString(-1874770501));
 								}
-							} while (retBuffer.Count < len);
+							}
 						}
 
 						Log.Info(thisClient + ResourceStringLoader.LoadString(-1874770556) + endChars +
