@@ -186,7 +186,7 @@ public class JobTests
     }
 
     [Fact]
-    public void SecondClientTakesThePrinterOverOrTimesOutWhileTheFirstIsBusy()
+    public async Task SecondClientTakesThePrinterOverOrTimesOutWhileTheFirstIsBusy()
     {
         int printer = Printer().Port;
         ClientSession first = Connect(printer), second = Connect(printer, from: "127.0.0.2");
@@ -201,7 +201,7 @@ public class JobTests
         Thread.Sleep(200);
         Session("127.0.0.4");
         first.IsBusy = false;
-        Assert.Equal(Ok, Code(waiting.Result));
+        Assert.Equal(Ok, Code(await waiting));
 
         first.IsBusy = true;
         XElement answer = Sell(from: "127.0.0.2");
