@@ -274,7 +274,7 @@ public sealed class ClientSession
             // port is free.
             ClosePortAndDispose();
             this.fpServ = new Tremol.FP() { TEST = set.test, com = set.com, baud = set.baud };
-            HandlerPortLog(fpServ);
+            SubscribePortLog(fpServ);
             fpServ.WillBeReused = set.keepPortOpen;
             return fpServ;
         }
@@ -361,7 +361,7 @@ public sealed class ClientSession
 
         // TCP connections are always marked for reuse, whatever keepPortOpen says.
         this.fpServ = new Tremol.FP() { TEST = set.test, sock = mySocket };
-        HandlerPortLog(fpServ);
+        SubscribePortLog(fpServ);
         fpServ.WillBeReused = true;
 
         return fpServ;
@@ -444,32 +444,31 @@ public sealed class ClientSession
     /// <summary>
     /// Each new connection gets fresh buffers and its own subscription to PortLog.
     /// </summary>
-    void HandlerPortLog(Tremol.FP port)
+    void SubscribePortLog(Tremol.FP port)
     {
         formdInfo = info = string.Empty;
         port.PortLog += new Tremol.FP.PortLogEventHandler(this.HandlerPortLog);
     }
 
-    private void HandlerPortLog(byte[] buffer, int offset, Tremol.FP.OperationMode typ)
+    private void HandlerPortLog(byte[] buffer, int codePage, Tremol.FP.OperationMode typ)
     {
         if (!Log.Enabled)
             return;
         try
         {
             string currInfo = string.Empty;
-            string formdInfo = string.Empty;
+            string currFormdInfo = string.Empty;
             if (buffer != null)
             {
-                // The offset argument is used as the code page for decoding, not as a buffer
-                // position. Carriage returns are dropped from the character form only, so it can
-                // be shorter than the hex form.
-                Encoding encode = Encoding.GetEncoding(offset);
+                // Carriage returns are dropped from the character form only, so it can be shorter
+                // than the hex form.
+                Encoding encode = Encoding.GetEncoding(codePage);
                 string bufAsChars = encode.GetString(buffer, 0, buffer.Length).Replace("\r", string.Empty);
 
                 // Each byte becomes hex padded to three characters; for example 0x1B gives "1B "
                 // and 0x05 gives "5  ".
                 currInfo = string.Concat(buffer.Select(x => x.ToString("X").PadRight(3, ' ')));
-                formdInfo = string.Concat(bufAsChars.Select(x => x.ToString().Trim().PadRight(3, ' ')));
+                currFormdInfo = string.Concat(bufAsChars.Select(x => x.ToString().Trim().PadRight(3, ' ')));
             }
             switch (typ)
             {
@@ -477,9 +476,8 @@ public sealed class ClientSession
                     HandlerPortLog("SENT: " + this); HandlerPortLog(currInfo);
                     break;
                 case Tremol.FP.OperationMode.Read:
-                    // The local formdInfo shadows the field. Reads accumulate into the fields
-                    // until the next Initalize, End or FlushLog.
-                    info += currInfo; this.formdInfo += formdInfo;
+                    // Reads accumulate into the fields until the next Initalize, End or FlushLog.
+                    info += currInfo; formdInfo += currFormdInfo;
                     break;
                 case Tremol.FP.OperationMode.Initalize:
                     this.FlushLog();
@@ -488,7 +486,7 @@ public sealed class ClientSession
                 case Tremol.FP.OperationMode.End:
                     this.FlushLog();
                     HandlerPortLog("INIT: " + this); HandlerPortLog(currInfo);
-                    HandlerPortLog("FORMD: " + formdInfo);
+                    HandlerPortLog("FORMD: " + currFormdInfo);
                     break;
             }
         }
