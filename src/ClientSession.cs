@@ -24,7 +24,7 @@ public sealed class ClientSession
     object lockCmd = new object();
 
     private string info = string.Empty, formdInfo = string.Empty;
-    private string id;
+    private string ipAddress;
     private string sessionId;
     private string token;
 
@@ -59,12 +59,12 @@ public sealed class ClientSession
 
     public String GetIpAddress()
     {
-      return id;
+      return ipAddress;
     }
 
     public void SetIpAddress(String value)
     {
-      id = value;
+      ipAddress = value;
     }
 
     public String GetSessionId()
@@ -154,14 +154,14 @@ public sealed class ClientSession
         {
             if ((result = FindByIp(IPaddress)) == null)
             {
-                ClientSession newIdStorage = new ClientSession();
-                newIdStorage.endPoint = currRequest.RemoteEndPoint;
-                newIdStorage.SetIpAddress(IPaddress);
+                ClientSession newSession = new ClientSession();
+                newSession.endPoint = currRequest.RemoteEndPoint;
+                newSession.SetIpAddress(IPaddress);
                 // The PHPSESSID cookie is read only when the session is first created; later requests
                 // do not update it.
-                newIdStorage.SetSessionId(currRequest.Cookies["PHPSESSID"] == null ? string.Empty : currRequest.Cookies["PHPSESSID"].Value);
+                newSession.SetSessionId(currRequest.Cookies["PHPSESSID"] == null ? string.Empty : currRequest.Cookies["PHPSESSID"].Value);
 
-                result = newIdStorage;
+                result = newSession;
                 Sessions.Add(result);
             }
         }
@@ -184,15 +184,15 @@ public sealed class ClientSession
     /// </summary>
     public bool IsSameSettings(ClientSession cs)
     {
-        FPSettings thisClientSettings = cs.GetSettings();
+        FPSettings otherSettings = cs.GetSettings();
         FPSettings ownSettings = this.GetSettings();
         return
-          ((thisClientSettings.Initialized == ownSettings.Initialized) &&
-           (thisClientSettings.Valid == ownSettings.Valid) &&
-           (((thisClientSettings.tcp == ownSettings.tcp) &&
-             (ownSettings.tcp ? (thisClientSettings.ip == ownSettings.ip) && (thisClientSettings.port == ownSettings.port)
-                              : thisClientSettings.com == ownSettings.com)) ||
-            ((thisClientSettings.tcp != ownSettings.tcp) && (thisClientSettings.com == ownSettings.com))));
+          ((otherSettings.Initialized == ownSettings.Initialized) &&
+           (otherSettings.Valid == ownSettings.Valid) &&
+           (((otherSettings.tcp == ownSettings.tcp) &&
+             (ownSettings.tcp ? (otherSettings.ip == ownSettings.ip) && (otherSettings.port == ownSettings.port)
+                              : otherSettings.com == ownSettings.com)) ||
+            ((otherSettings.tcp != ownSettings.tcp) && (otherSettings.com == ownSettings.com))));
     }
 
     /// <summary>
@@ -202,37 +202,37 @@ public sealed class ClientSession
     /// </summary>
     public ClientSession TakeOverSession()
     {
-        ClientSession CurrentCommThread = null;
+        ClientSession lastOther = null;
         bool isOtherWasCommunicating = false;
-        foreach (ClientSession idSt in GetSessions())
+        foreach (ClientSession other in GetSessions())
         {
-            if (this != idSt)
-                if (IsSameSettings(idSt))
+            if (this != other)
+                if (IsSameSettings(other))
                 {
                     // Only one takeover runs at a time, so two sessions cannot close and grab the
                     // same device at once.
                     lock (_syncPool) // waiting other for finish transaction
                     {
                         DateTime waitTimeOut = DateTime.Now;
-                        while (idSt.IsBusy)
+                        while (other.IsBusy)
                         {
                             Thread.Sleep(30);
-                            Log.Trace(this + " ЧЕТЕ в опашка на клиент " + idSt + "... ");
+                            Log.Trace(this + " ЧЕТЕ в опашка на клиент " + other + "... ");
                             // Polls every 30 ms. If the other session stays busy for more than 7
                             // s, the takeover fails with a timeout.
                             if ((DateTime.Now - waitTimeOut).TotalMilliseconds > 7000) // 7sec
                                 throw new CommandException(ErrorCode.ServWaitOtherClientCmdProcessingTimeOut, "Времето за изчакване е изтекло");
                         }
-                        isOtherWasCommunicating = idSt.ClosePortAndDispose();
+                        isOtherWasCommunicating = other.ClosePortAndDispose();
 
                         Thread.Sleep(333); // allow opening and occupying com-port!
 
-                        CurrentCommThread = idSt;
+                        lastOther = other;
                     }
                 }
         }
 
-        if (isOtherWasCommunicating) return CurrentCommThread;
+        if (isOtherWasCommunicating) return lastOther;
         return null;
     }
 
@@ -377,11 +377,11 @@ public sealed class ClientSession
         Log.Trace("close all devices...");
         // Exceptions are swallowed per session so one failing device does not stop the rest from
         // closing.
-        foreach (ClientSession commThread in GetSessions())
+        foreach (ClientSession session in GetSessions())
         {
             try
             {
-                commThread.ClosePort();
+                session.ClosePort();
             }
             catch { }
         }
@@ -389,14 +389,14 @@ public sealed class ClientSession
 
     public void CloseOthers()
     {
-        foreach (ClientSession commThread in GetSessions())
+        foreach (ClientSession session in GetSessions())
         {
             // Sessions are compared by IP, so only sessions from other hosts are closed.
-            if (this.GetIpAddress() != commThread.GetIpAddress())
+            if (this.GetIpAddress() != session.GetIpAddress())
             {
                 try
                 {
-                    commThread.ClosePort();
+                    session.ClosePort();
                 }
                 catch { }
             }
