@@ -149,9 +149,9 @@ public sealed class FiscalHttpServer
 			Log2.PortHandler.WriteCommand(cmd.GetContent());
 
 
-			string nulidOrVerificationCode = ExecuteLabOrServCommand(cmd, clientSession);
+			string answer = ExecuteLabOrServCommand(cmd, clientSession);
 			if (!cmd.GetIsRaw()) {
-				SendResponse(outResponse, null, cmd.ApplyArguments(nulidOrVerificationCode));
+				SendResponse(outResponse, null, cmd.ApplyArguments(answer));
 			} else {
 				SendResponse(outResponse, null, KeepConnectionResponse);
 			}
@@ -223,7 +223,7 @@ public sealed class FiscalHttpServer
 		_HttpListenerResponse.StatusCode = 200;
 		_HttpListenerResponse.KeepAlive = false;
 		_HttpListenerResponse.ContentLength64 = strBin.Length;
-		_HttpListenerResponse.ContentEncoding = UTF8Encoding.UTF8;
+		_HttpListenerResponse.ContentEncoding = Encoding.UTF8;
 		_HttpListenerResponse.ContentType = ResourceStringLoader.LoadString(-1874770173);
 		var output = _HttpListenerResponse.OutputStream;
 		try {
@@ -261,8 +261,7 @@ public sealed class FiscalHttpServer
 
 			if (currCmd.IsCodeAB()) {
 				Log.Info(ResourceStringLoader.LoadString(-1874770872) + currCmd.BuildCommandString());
-				char c = '\u0083';
-				ret = ResourceStringLoader.LoadString(-1874770907) + c +
+				ret = ResourceStringLoader.LoadString(-1874770907) + '\u0083' +
 					ResourceStringLoader.LoadString(-1874770939);
 				Log.Info(ResourceStringLoader.LoadString(-1874770780) + ret);
 				return ret;
@@ -316,9 +315,9 @@ public sealed class FiscalHttpServer
 
 						Log.Info(thisClient + ResourceStringLoader.LoadString(-1874770556) + endChars +
 							ResourceStringLoader.LoadString(-1874771334) + totalLength);
-						byte[] byteArr2RetFPanswer = retBuffer.ToArray();
-						Log.Info(FP.TextEncoding.GetString(byteArr2RetFPanswer, 0, byteArr2RetFPanswer.Length).Replace(ResourceStringLoader.LoadString(-1874768390), string.Empty));
-						return Convert.ToBase64String(retBuffer.ToArray());
+						byte[] rawAnswer = retBuffer.ToArray();
+						Log.Info(FP.TextEncoding.GetString(rawAnswer, 0, rawAnswer.Length).Replace(ResourceStringLoader.LoadString(-1874768390), string.Empty));
+						return Convert.ToBase64String(rawAnswer);
 
 					} else if (fp.TEST) {
 						fp.SendCommand(false, command, new object[0]);
@@ -349,8 +348,6 @@ public sealed class FiscalHttpServer
 					labEx.SetFpStatus(fpStatus);
 					labEx.SetFpErrorCode(ex.ErrorCode);
 					throw labEx;
-				} catch (Exception) {
-					throw;
 				}
 			}
 		} finally		//free connection and check next in line
@@ -366,8 +363,7 @@ public sealed class FiscalHttpServer
 	#region Timeout exc
 
 	void DoTimeouts() {
-		TimerCallback tcb = Revision;
-		CheckTimeouts_Timer = new Timer(tcb, null, 15000, 15000);
+		CheckTimeouts_Timer = new Timer(Revision, null, 15000, 15000);
 	}
 
 	private static void Revision(object stateinfo) {
