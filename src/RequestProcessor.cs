@@ -58,7 +58,7 @@ public static class RequestProcessor
 				return ApplyPortSettings(res.Descendants(ResourceStringLoader.LoadString(-1874759045)), session);
 			}
 			if (commandName == ResourceStringLoader.LoadString(-1874769817)) {
-				return ProcessCommand_GetFromClient(res.Descendants(ResourceStringLoader.LoadString(-1874759045)), session);
+				return GetLogStatus(res.Descendants(ResourceStringLoader.LoadString(-1874759045)), session);
 			}
 			if (commandName == ResourceStringLoader.LoadString(-1874769811)) {
 				return ClearConnectedClients();
@@ -69,7 +69,7 @@ public static class RequestProcessor
 		return res;
 	}
 
-	private static XElement ProcessCommand_GetFromClient(IEnumerable<XElement> p, ClientSession p1) {
+	private static XElement GetLogStatus(IEnumerable<XElement> p, ClientSession session) {
 		try {
 			string arg_k, arg_v;
 

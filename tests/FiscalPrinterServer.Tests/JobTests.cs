@@ -80,13 +80,13 @@ public class JobTests
     [Fact]
     public void LogStatusIsAnsweredAndSwitchesKeepPortAlive()
     {
-        Assert.Equal("True", Call("ProcessCommand_GetFromClient", new XElement[0], null).Element("Enabled").Value);
-        Assert.Null(Call("ProcessCommand_GetFromClient", new[] { Arg(H(-1874769854), "on") }, null));
-        Assert.Equal("True", Call("ProcessCommand_GetFromClient", new XElement[0], null).Element("KeepPortAlive").Value);
-        Call("ProcessCommand_GetFromClient", new[] { Arg(H(-1874769854), H(-1874760054)) }, null);
+        Assert.Equal("True", Call("GetLogStatus", new XElement[0], null).Element("Enabled").Value);
+        Assert.Null(Call("GetLogStatus", new[] { Arg(H(-1874769854), "on") }, null));
+        Assert.Equal("True", Call("GetLogStatus", new XElement[0], null).Element("KeepPortAlive").Value);
+        Call("GetLogStatus", new[] { Arg(H(-1874769854), H(-1874760054)) }, null);
         Assert.False(Log.KeepPortAlive);
 
-        CommandException error = Assert.Throws<CommandException>(() => Call("ProcessCommand_GetFromClient", new[] { Arg("level", "1") }, null));
+        CommandException error = Assert.Throws<CommandException>(() => Call("GetLogStatus", new[] { Arg("level", "1") }, null));
         Assert.Equal(ErrorCode.ClientArgValueWrongFormat, error.GetCode());
     }
 
