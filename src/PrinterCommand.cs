@@ -250,8 +250,8 @@ public sealed class PrinterCommand
                         case 2:
                             // Only digits, '.', ',' and '-' are kept: "  -12.50A" becomes
                             // "-12.50".
-                            string s_newResultField = new string(resultField.Where(ch => Char.IsDigit(ch) || ch == '.' || ch == ',' || ch == '-').ToArray());
-                            xmlResultItem.SetAttributeValue(AtsProtClient.Consts.argvElementName, s_newResultField);
+                            string number = new string(resultField.Where(ch => Char.IsDigit(ch) || ch == '.' || ch == ',' || ch == '-').ToArray());
+                            xmlResultItem.SetAttributeValue(AtsProtClient.Consts.argvElementName, number);
                             break;
                         case 3:
                             if (resultField.Length != 1)
@@ -273,20 +273,20 @@ public sealed class PrinterCommand
                             // The response is re-encoded to bytes to test one bit: byte 0x05 with
                             // bit 2 gives "1". Missing byte or bit number attributes throw before
                             // the try, and a response without that byte is a mismatch.
-                            byte[] s_asBytes = te.GetBytes(resultField).ToArray<byte>();
+                            byte[] fieldBytes = te.GetBytes(resultField);
                             //xml definition fields
                             int fiscalArrayByteNumber = Int32.Parse(XmlHelper.GetAttrValue(xmlResultItem, AtsProtClient.Consts.byteNumberAttrName));
                             int fiscalBitNumber = Int32.Parse(XmlHelper.GetAttrValue(xmlResultItem, AtsProtClient.Consts.bitNumberAttrName));
                             int byteAsInt;
                             try
                             {
-                                byteAsInt = s_asBytes[fiscalArrayByteNumber];
+                                byteAsInt = fieldBytes[fiscalArrayByteNumber];
                                 xmlResultItem.SetAttributeValue(AtsProtClient.Consts.argvElementName, ((byteAsInt & (1 << fiscalBitNumber)) > 0) ? "1" : "0");
                             }
                             catch
                             {
                                 Log.Error("Index was outside the bounds of the array. FlagsArray=null ");
-                                throw new CommandException(ErrorCode.ServMismatchBetweenDefinitionAndFPResult, null, "expected byte " + fiscalArrayByteNumber + ", got:" + s_asBytes.Length);
+                                throw new CommandException(ErrorCode.ServMismatchBetweenDefinitionAndFPResult, null, "expected byte " + fiscalArrayByteNumber + ", got:" + fieldBytes.Length);
                             }
                             break;
                         case 6:
@@ -404,7 +404,7 @@ public sealed class PrinterCommand
                         }
                     case 254:
                         {
-                            CommandArgument xArg = this.Arguments.Where(is_GENERAL_RESULT).FirstOrDefault();
+                            CommandArgument xArg = this.Arguments.Where(IsGeneralResult).FirstOrDefault();
                             if (xArg == null)
                             {
                                 throw new CommandException(ErrorCode.ServArgDefMissing, "XML Definition for CNUM_OF_COMMAND_FOR_CLR is missing");
@@ -475,7 +475,7 @@ public sealed class PrinterCommand
                                 // The value plus 128 is sent as one byte, decoded through the text
                                 // encoding, e.g. "5" becomes byte 133. An empty or non-integer
                                 // value breaks out and gets reported.
-                                _sb.Append(te.GetString(new byte[] { (byte)(Int32.Parse(p.GetValue()) + 128) }));
+                                _sb.Append(te.GetString(new byte[] { (byte)(num + 128) }));
                                 continue;
                             }
                         }
@@ -586,7 +586,7 @@ public sealed class PrinterCommand
     }
 
     private static bool IsOutputArg(CommandArgument p) { return p.GetName() == Consts.OUTPUT_ARG; }
-    private static bool is_GENERAL_RESULT(CommandArgument p) { return p.GetName() == Consts.GENERAL_RESULT; }
+    private static bool IsGeneralResult(CommandArgument p) { return p.GetName() == Consts.GENERAL_RESULT; }
     private static bool IsDecSeparator(char c) { return c != '0' && c != '.'; }
     private static bool IsFormatObsolate(KeyValuePairText<string, string> opt) { return (opt.GetKey().ToLower().Contains("obsolete")); }
 }
