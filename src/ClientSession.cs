@@ -20,7 +20,7 @@ public sealed class ClientSession
     StringBuilder rqst = new StringBuilder();
     DateTime lastActivity;
 
-    ZFPlabTranslator.Server.FPSettings settings;
+    FPSettings settings;
     object lockCmd = new object();
 
     private string info = string.Empty, formdInfo = string.Empty;
@@ -34,7 +34,7 @@ public sealed class ClientSession
     /// </summary>
     private ClientSession()
     {
-      FPSettings s = new ZFPlabTranslator.Server.FPSettings();
+      FPSettings s = new FPSettings();
       s.Server = this;
       this.SetSettings(s);
 
@@ -45,7 +45,7 @@ public sealed class ClientSession
     /// Shared by all requests. FromRequest adds to it, and the static helpers iterate a copy of it
     /// (GetSessions).
     /// </summary>
-    public static System.Collections.Generic.IList<ClientSession> Sessions = new System.Collections.Generic.SynchronizedCollection<ClientSession>();
+    public static IList<ClientSession> Sessions = new SynchronizedCollection<ClientSession>();
     private static readonly object _syncPool = new object();
 
     /// <summary>
@@ -87,12 +87,12 @@ public sealed class ClientSession
       token = value;
     }
 
-    public ZFPlabTranslator.Server.FPSettings GetSettings()
+    public FPSettings GetSettings()
     {
       return settings;
     }
 
-    public void SetSettings(ZFPlabTranslator.Server.FPSettings value)
+    public void SetSettings(FPSettings value)
     {
       settings = value;
     }
@@ -252,7 +252,7 @@ public sealed class ClientSession
     {
         this.SetLastAccess(DateTime.Now);
 
-        ZFPlabTranslator.Server.FPSettings set = GetSettings();
+        FPSettings set = GetSettings();
         if (!set.Initialized)
             throw new CommandException(ErrorCode.ClientSettingsNotInitialized, "Грешка в настройките на връзката касово устройство - компютър!");
         if (!set.Valid)
@@ -336,7 +336,7 @@ public sealed class ClientSession
         {
             Log.Write(this + " пробва парола и повторен прочит");
             // A null password falls back to "0000".
-            mySocket.Send(System.Text.Encoding.ASCII.GetBytes(set.password ?? "0000"));
+            mySocket.Send(Encoding.ASCII.GetBytes(set.password ?? "0000"));
 
             XmlHelper.SendBlockSocket(mySocket, N);
 

@@ -76,12 +76,12 @@ public sealed class PrinterCommand
             {
                 try
                 {
-                    xmlDefinitionStr = System.IO.File.ReadAllText(filePath);
+                    xmlDefinitionStr = File.ReadAllText(filePath);
 
                     using (TextReader textReader = new StringReader(xmlDefinitionStr))
                     {
-                        XmlSerializer deserializer = new XmlSerializer(typeof(ZFPlabTranslator.Lab.XCommand));
-                        ZFPlabTranslator.Lab.XCommand xmlCmd = deserializer.Deserialize(textReader) as ZFPlabTranslator.Lab.XCommand;
+                        XmlSerializer deserializer = new XmlSerializer(typeof(XCommand));
+                        XCommand xmlCmd = deserializer.Deserialize(textReader) as XCommand;
                         if (xmlCmd != null)
                         {
                             PrinterCommand c = xmlCmd.ToCommand();
@@ -111,8 +111,8 @@ public sealed class PrinterCommand
                             // A duplicate normalized name throws, and the catch below skips that
                             // file. A second call to LoadCommands therefore skips every file,
                             // since the dictionaries are never cleared.
-                            PrinterCommand.CommandsByName.Add(XmlHelper.NormalizeKey(c.GetName()), c);
-                            PrinterCommand.CommandTexts.Add(filePath, xmlDefinitionStr);
+                            CommandsByName.Add(XmlHelper.NormalizeKey(c.GetName()), c);
+                            CommandTexts.Add(filePath, xmlDefinitionStr);
                         }
                     }                        
                 }
@@ -129,7 +129,7 @@ public sealed class PrinterCommand
         // Decimal_plus_80h falls back to code page 1252.
         try
         {
-            string sHostConfig = System.IO.File.ReadAllText(Path.Combine(AppConfig.Commands_XML_folder, AppConfig.HostConfig_XML));
+            string sHostConfig = File.ReadAllText(Path.Combine(AppConfig.Commands_XML_folder, AppConfig.HostConfig_XML));
             XElement xHostConfig = XElement.Parse(sHostConfig);
             XElement xEndUserClient = xHostConfig.Element("EndUserClient");
             string xEndUserClientType = XmlHelper.GetAttrValue(xEndUserClient, "TransactionType");
@@ -140,7 +140,7 @@ public sealed class PrinterCommand
             }
             else
             {
-                Tremol.FP.TextEncoding = System.Text.Encoding.GetEncoding(Int32.Parse(XmlHelper.GetAttrValue(xEndUserClient, "codeTable")));
+                Tremol.FP.TextEncoding = Encoding.GetEncoding(Int32.Parse(XmlHelper.GetAttrValue(xEndUserClient, "codeTable")));
             }
             XElement xAppCert = xHostConfig.Element("AppCert");
             AppConfig.ServerId = xAppCert.Value;
@@ -469,7 +469,7 @@ public sealed class PrinterCommand
                                 Encoding te = Tremol.FP.TextEncoding;
                                 if (te == null)
                                 {
-                                    te = System.Text.Encoding.GetEncoding(1252);
+                                    te = Encoding.GetEncoding(1252);
                                     Log.Warning("TextEncodingNotDefinedByClient_UsingDefault_CP_1252");
                                 }
                                 // The value plus 128 is sent as one byte, decoded through the text
